@@ -16,13 +16,13 @@ using System.Web.Script.Serialization;
 
 internal static class CyvaLioUpdater
 {
-    private const string Origin = "https://www.game-updates.example/excludecf/updates/";
+    private static readonly string Origin = Environment.GetEnvironmentVariable("CYVALIO_UPDATE_ORIGIN") ?? "https://www.game-updates.example/excludecf/updates/";
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 262144 };
     private const string PublicKey = "<RSAKeyValue><Modulus>nnbdYBhajNalmqCAdaEVw10unxjNIK3ogihJZbcik9t61iGsIbCliM8iMbujSCByfZHTpATueVTN+HPZPxMl9AYlbGiEurGXsC+WT+ZkLmnrXKvypqtzklOp6tWzPP8lQ6wGApMNzqWXjPr+U43OJWnztURb7gnIpxhxbz92M+y56/uIwElqr1jJtRd2QqicDHeut5l0GyrMwDvAPU3wGDJElg9s8Hlp0ihSeXS7lmqFZ7oSQb9oeawh6xuLJjaPKe/3bskIUonOeisBKyLaVXr+7vLAJNh69NkVc2hwqPsVLjQAAz271UOScBxl7bnwSuoF8mro9YsrcFWr/pI06kWY1NYUQpN0apSepXU+ey6W26RVz6meH3lls9az6FfjFiLHmUDKPar2rBxL0X8Wlo+Zn64MAXqFczrxW/X/jt9n49wCmD5EZNybeJdxmioa5nT+zVyVTBNS2ouxSKSgxUJZNPypMuu8yIyEfMo77vylUTy7SCsOBmdwLX79vNIN</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
     private const int Chunk = 1024 * 1024;
-    private static string root, client, runtime;
+    internal static string root, client, runtime;
     private static Action<string, int> status = (s, p) => { };
-    private static string reportPath;
+    internal static string reportPath;
     private static readonly object reportGate = new object();
     private static Action showReport = () => { };
     private static Action closeStartupReport = () => { };
@@ -68,7 +68,7 @@ internal static class CyvaLioUpdater
         Report("PROBLEM: " + message);
         showReport();
     }
-    private static void BeginReport()
+    internal static void BeginReport()
     {
         // The time stamp plus part of a GUID keeps two runs within the same millisecond from
         // sharing a report file.
