@@ -304,7 +304,7 @@ internal static class CyvaLioUpdater
         if (problems.Length > 0) throw new IOException("Java runtime verification failed:\r\n" + problems);
         Report("OK: Java runtime inventory verified (" + checkedCount + " files): " + directory);
     }
-    private static string Runtime(string zip, Artifact artifact)
+    internal static string Runtime(string zip, Artifact artifact)
     {
         string final = Local("runtime-" + artifact.sha256); string inventory;
         using (ZipArchive archive = ZipFile.OpenRead(zip))
@@ -331,7 +331,7 @@ internal static class CyvaLioUpdater
         }
         return final;
     }
-    private static Process Game(bool repair)
+    internal static Process Game(bool repair)
     {
         // Any of these variables would change how the Java runtime starts the client, so launching
         // stops while one is set.

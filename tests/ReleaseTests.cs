@@ -30,7 +30,7 @@ public class ReleaseTests
     [Fact]
     public void VerifyOnlyRefusesTheStandInReleaseSignature()
     {
-        Assert.NotNull(StandIn.Release);
+        Assert.True(Directory.Exists(StandIn.Served));
         string data = StandIn.NewFolder();
         Assert.Equal(1, Launcher("--verify-only", "\"--data-dir=" + data + "\""));
         string report = Directory.GetFiles(data, "launcher-report-*.txt").Single();

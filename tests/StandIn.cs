@@ -14,8 +14,7 @@ namespace System.Runtime.CompilerServices { [AttributeUsage(AttributeTargets.Met
 internal static class StandIn
 {
     private static int port;
-    private static readonly Lazy<Release> published = new Lazy<Release>(Publish);
-    internal static string Served;
+    private static readonly Lazy<string> published = new Lazy<string>(Publish);
 
     // The launcher reads CYVALIO_UPDATE_ORIGIN once, when its class is first used, so the origin is
     // set as this assembly loads, before any test reaches the launcher.
@@ -27,11 +26,22 @@ internal static class StandIn
         Environment.SetEnvironmentVariable("CYVALIO_UPDATE_ORIGIN", "http://127.0.0.1:" + port + "/");
     }
 
-    // The release as the server publishes it, read straight out of latest.json: the signature
-    // check refuses it, so tests of what follows the check start from here.
-    internal static Release Release { get { return published.Value; } }
+    // The folder that the stand-in server publishes the release into and serves.
+    internal static string Served { get { return published.Value; } }
 
-    private static Release Publish()
+    // The release read straight out of latest.json: the signature check refuses it, so tests of
+    // what follows the check start from here.
+    internal static Release Release
+    {
+        get
+        {
+            JavaScriptSerializer json = new JavaScriptSerializer();
+            Envelope envelope = json.Deserialize<Envelope>(File.ReadAllText(Path.Combine(Served, "latest.json")));
+            return json.Deserialize<Release>(Encoding.UTF8.GetString(Convert.FromBase64String(envelope.manifest)));
+        }
+    }
+
+    private static string Publish()
     {
         string work = NewFolder(), runtime = Path.Combine(work, "runtime", "bin");
         Directory.CreateDirectory(runtime);
@@ -39,12 +49,10 @@ internal static class StandIn
         byte[] client = new byte[2500000]; new Random(7).NextBytes(client);
         File.WriteAllBytes(Path.Combine(work, "client.jar"), client);
         File.WriteAllText(Path.Combine(work, "cache.manifest"), "cache");
-        Served = Path.Combine(work, "release");
-        UpdateServer.Publish(Path.Combine(work, "client.jar"), Path.Combine(work, "runtime"), Path.Combine(work, "cache.manifest"), Served);
-        UpdateServer.Start(Served, port);
-        JavaScriptSerializer json = new JavaScriptSerializer();
-        Envelope envelope = json.Deserialize<Envelope>(File.ReadAllText(Path.Combine(Served, "latest.json")));
-        return json.Deserialize<Release>(Encoding.UTF8.GetString(Convert.FromBase64String(envelope.manifest)));
+        string served = Path.Combine(work, "release");
+        UpdateServer.Publish(Path.Combine(work, "client.jar"), Path.Combine(work, "runtime"), Path.Combine(work, "cache.manifest"), served);
+        UpdateServer.Start(served, port);
+        return served;
     }
 
     internal static string NewFolder()
