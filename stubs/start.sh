@@ -7,12 +7,13 @@ top=$(cd "$(dirname "$0")/.." && pwd)
 launcher=$top/src/bin/Debug/net48/CyvaLio.exe
 server=$top/stubs/UpdateServer/bin/Debug/net48/UpdateServer.exe
 javaw=$top/stubs/javaw/bin/Debug/net48/javaw.exe
-for project in src stubs/UpdateServer stubs/javaw; do
-  output=$launcher; [ "$project" = stubs/UpdateServer ] && output=$server; [ "$project" = stubs/javaw ] && output=$javaw
-  if [ ! -f "$output" ] || [ -n "$(find "$top/$project" -name '*.cs*' -newer "$output" -not -path '*/obj/*')" ]; then
-    dotnet build "$top/$project" -nologo -v q -clp:NoSummary >&2 || exit 1
+# Builds PROJECT when its OUTPUT is missing or older than a source or project file.
+build() {
+  if [ ! -f "$2" ] || [ -n "$(find "$top/$1" -name '*.cs*' -newer "$2" -not -path '*/obj/*')" ]; then
+    dotnet build "$top/$1" -nologo -v q -clp:NoSummary >&2 || exit 1
   fi
-done
+}
+build src "$launcher"; build stubs/UpdateServer "$server"; build stubs/javaw "$javaw"
 
 work=$(mktemp -d)
 trap 'kill $serving 2>/dev/null; rm -rf "$work"' EXIT

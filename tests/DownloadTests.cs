@@ -19,13 +19,13 @@ public class DownloadTests
         Artifact client = StandIn.Release.client;
         string jar = CyvaLioUpdater.Download(client, ".jar", "client");
         Assert.Equal(Path.Combine(CyvaLioUpdater.root, client.sha256 + ".jar"), jar);
-        Assert.Equal(client.sha256, StandIn.Sha256(File.ReadAllBytes(jar)));
+        Assert.Equal(client.sha256, UpdateServer.Sha256(File.ReadAllBytes(jar)));
         Assert.Equal(new[] { "0-1048575", "1048576-2097151", "2097152-2499999" }, Downloaded(StandIn.Report()));
 
         byte[] damaged = File.ReadAllBytes(jar); damaged[1048576 + 10] ^= 1; File.WriteAllBytes(jar, damaged);
         CyvaLioUpdater.BeginReport();
         CyvaLioUpdater.Download(client, ".jar", "client");
-        Assert.Equal(client.sha256, StandIn.Sha256(File.ReadAllBytes(jar)));
+        Assert.Equal(client.sha256, UpdateServer.Sha256(File.ReadAllBytes(jar)));
         Assert.Contains("PROBLEM: Client is damaged", StandIn.Report());
         Assert.Equal(new[] { "1048576-2097151" }, Downloaded(StandIn.Report()));
 
@@ -40,7 +40,7 @@ public class DownloadTests
     public void DownloadPausesWhenTheServedFileDiffersFromTheManifest()
     {
         byte[] expected = new byte[5000], served = new byte[5000]; served[0] = 1;
-        Artifact artifact = new Artifact { sha256 = StandIn.Sha256(expected), size = 5000, chunks = new[] { StandIn.Sha256(expected) } };
+        Artifact artifact = new Artifact { sha256 = UpdateServer.Sha256(expected), size = 5000, chunks = new[] { UpdateServer.Sha256(expected) } };
         File.WriteAllBytes(Path.Combine(StandIn.Served, artifact.sha256 + ".jar"), served);
         IOException paused = Assert.Throws<IOException>(() => CyvaLioUpdater.Download(artifact, ".jar", "client"));
         Assert.Equal("Download paused. Open the launcher again to resume.", paused.Message);
@@ -58,7 +58,7 @@ public class DownloadTests
         try
         {
             string jar = CyvaLioUpdater.Download(client, ".jar", "client");
-            Assert.Equal(client.sha256, StandIn.Sha256(File.ReadAllBytes(jar)));
+            Assert.Equal(client.sha256, UpdateServer.Sha256(File.ReadAllBytes(jar)));
             Assert.Contains("REPAIRED: verified client copied from " + beside, StandIn.Report());
             Assert.Empty(Downloaded(StandIn.Report()));
         }

@@ -17,7 +17,7 @@ public class RuntimeTests
         string folder = CyvaLioUpdater.Runtime(Zip, artifact), javaw = Path.Combine(folder, "bin", "javaw.exe");
         Assert.Equal(Path.Combine(root, "runtime-" + artifact.sha256), folder);
         Assert.Contains("REPAIRED / INSTALLED: Java runtime verified: " + folder, StandIn.Report());
-        string installed = StandIn.Sha256(File.ReadAllBytes(javaw));
+        string installed = UpdateServer.Sha256(File.ReadAllBytes(javaw));
 
         CyvaLioUpdater.BeginReport();
         Assert.Equal(folder, CyvaLioUpdater.Runtime(Zip, artifact));
@@ -28,7 +28,7 @@ public class RuntimeTests
         CyvaLioUpdater.BeginReport();
         Assert.Equal(folder, CyvaLioUpdater.Runtime(Zip, artifact));
         Assert.Contains("PROBLEM: Java runtime verification failed:\r\nJava file is damaged: " + javaw, StandIn.Report());
-        Assert.Equal(installed, StandIn.Sha256(File.ReadAllBytes(javaw)));
+        Assert.Equal(installed, UpdateServer.Sha256(File.ReadAllBytes(javaw)));
         Assert.Single(Directory.GetDirectories(root, "runtime-" + artifact.sha256 + ".damaged-*"));
     }
 

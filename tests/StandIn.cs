@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
@@ -68,6 +67,4 @@ internal static class StandIn
     }
 
     internal static string Report() { return File.ReadAllText(CyvaLioUpdater.reportPath); }
-
-    internal static string Sha256(byte[] data) { using (SHA256 h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
 }

@@ -26,7 +26,8 @@ public static class UpdateServer
     }
 
     private static string Hex(byte[] data) { return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant(); }
-    private static string Sha256(byte[] data) { using (SHA256 h = SHA256.Create()) return Hex(h.ComputeHash(data)); }
+    public static string Sha256(byte[] data) { return Sha256(data, 0, data.Length); }
+    private static string Sha256(byte[] data, int offset, int count) { using (SHA256 h = SHA256.Create()) return Hex(h.ComputeHash(data, offset, count)); }
 
     // Copies FILE into OUT_DIR as <sha256><extension> and describes it as the launcher's Artifact.
     private static Dictionary<string, object> Artifact(string file, string outDir, string extension)
@@ -34,7 +35,7 @@ public static class UpdateServer
         byte[] data = File.ReadAllBytes(file);
         string[] chunks = new string[(data.Length + Chunk - 1) / Chunk];
         for (int i = 0; i < chunks.Length; i++)
-            chunks[i] = Sha256(data.Skip(i * Chunk).Take(Chunk).ToArray());
+            chunks[i] = Sha256(data, i * Chunk, Math.Min(Chunk, data.Length - i * Chunk));
         string sha256 = Sha256(data);
         File.WriteAllBytes(Path.Combine(outDir, sha256 + extension), data);
         return new Dictionary<string, object> { { "sha256", sha256 }, { "size", data.LongLength }, { "chunks", chunks } };
