@@ -254,6 +254,9 @@ internal static class CyvaLioUpdater
                     catch (Exception ex)
                     {
                         if (!(ex is IOException || ex is WebException)) throw;
+                        // An error status's response is closed so its connection is free for the
+                        // next attempt.
+                        if (ex is WebException && ((WebException)ex).Response != null) ((WebException)ex).Response.Close();
                         last = ex; Problem("Download attempt failed: " + ex.ToString());
                         // Waits 1 s and then 2 s between the three attempts; after the third
                         // failure the loop gives up without waiting.
