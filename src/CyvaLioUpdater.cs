@@ -369,7 +369,7 @@ internal static class CyvaLioUpdater
         Report("OK: latest release signature verified. Version " + r.version + ", sequence " + r.sequence + "\r\nCache manifest identity: " + r.cache);
         // The saved copy is run through the same signature check, so a locally edited
         // installed.json cannot lower the sequence used by the rollback check.
-        if (File.Exists(installed)) { string previousText = File.ReadAllText(installed); Release previous = Verify(previousText);
+        if (File.Exists(installed)) { Release previous = Verify(File.ReadAllText(installed));
             // A release with a lower sequence is refused, and one with the same sequence must
             // match the installed release field for field, so a replayed older signed manifest
             // cannot roll the client, runtime or cache back.
@@ -426,7 +426,7 @@ internal static class CyvaLioUpdater
                     // The mutex is released once the game has started, so another launcher can run
                     // while this one waits for the game to exit; a nonzero exit code from the game
                     // is treated as a startup failure.
-                    try { await System.Threading.Tasks.Task.Run(new Action(Prepare)); Process currentGame = Game(repairRequested); try { mutex.ReleaseMutex(); owns = false; form.Hide(); Action releaseUpdater = delegate { currentGame.WaitForExit(); }; await System.Threading.Tasks.Task.Run(releaseUpdater); currentGame.WaitForExit(); Report("Client exit code: " + currentGame.ExitCode); if (currentGame.ExitCode != 0) throw new IOException("Game startup failed (exit " + currentGame.ExitCode + "). See the full report for file, cache and download details."); }
+                    try { await System.Threading.Tasks.Task.Run(new Action(Prepare)); Process currentGame = Game(repairRequested); try { mutex.ReleaseMutex(); owns = false; form.Hide(); await System.Threading.Tasks.Task.Run(() => currentGame.WaitForExit()); currentGame.WaitForExit(); Report("Client exit code: " + currentGame.ExitCode); if (currentGame.ExitCode != 0) throw new IOException("Game startup failed (exit " + currentGame.ExitCode + "). See the full report for file, cache and download details."); }
                     finally { if (currentGame != null) currentGame.Dispose(); } Report("PASS: session completed."); form.Close(); }
                     catch (Exception ex) { exitCode = 1; Failure(ex); if (reportView != null && !reportView.IsDisposed) reportView.Close(); if (reportPath != null && File.Exists(reportPath)) { using (Form view = ReportWindow()) view.ShowDialog(); } else MessageBox.Show(ex.Message, "CyvaLio"); form.Close(); }
                 };
