@@ -167,7 +167,7 @@ internal static class CyvaLioUpdater
             {
                 byte[] buffer = new byte[4096]; int n;
                 // The body is capped at 256 KiB, the same limit as the serializer's MaxJsonLength.
-                while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { if (ms.Length + n > 262144) throw new IOException("Update metadata is too large."); ms.Write(buffer, 0, n); }
+                while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { if (ms.Length + n > Json.MaxJsonLength) throw new IOException("Update metadata is too large."); ms.Write(buffer, 0, n); }
                 return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
